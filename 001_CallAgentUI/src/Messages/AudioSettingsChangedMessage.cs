@@ -1,0 +1,7 @@
+namespace CallAgent.UI.Messages
+{
+    /// <summary>
+    /// پیام برای اطلاع ویوپدل‌ها از تغییرات در تنظیمات صدا
+    /// </summary>
+    public record AudioSettingsChangedMessage();
+}

@@ -1,0 +1,13 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace CallAgent.UI.Views;
+
+public partial class MessageDialog : UserControl {
+    /// <summary>
+    /// Code-behind only loads the XAML; the view's behaviour lives in its XAML and bindings.
+    /// </summary>
+    public MessageDialog() {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace CallAgent.UI.Views;
+
+public partial class SettingsView : UserControl {
+    /// <summary>
+    /// Code-behind only loads the XAML; the view's behaviour lives in its XAML and bindings.
+    /// </summary>
+    public SettingsView() {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+namespace CallAgent.Core.Enums;
+
+/// <summary>
+/// Per-recipient outcome of a bulk SMS.
+/// </summary>
+public enum BulkSmsRecipientStatus
+{
+    Pending,
+    Running,
+    Succeeded,
+    Failed,
+    Unknown,
+    Cancelled
+}
