@@ -1,16 +1,38 @@
 using CallAgent.Core.Enums;
+using SQLite;
+using System.ComponentModel;
 
 namespace CallAgent.Core.Models;
 
 /// <summary>
 /// Contact as stored in the database; PhoneNumber may be unnormalized.
 /// </summary>
-public class Contact
+public class Contact : INotifyPropertyChanged
 {
+    private bool _isSelected;
+
+    [PrimaryKey, AutoIncrement]
     public int Id { get; set; }
     public string? Name { get; set; }
     public string PhoneNumber { get; set; } = string.Empty;
     public string? Notes { get; set; }
+
+    /// <summary>
+    /// Selection in the contacts list only; not stored.
+    /// </summary>
+    [Ignore]
+    public bool IsSelected
+    {
+        get => _isSelected;
+        set
+        {
+            if (_isSelected == value) return;
+            _isSelected = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected)));
+        }
+    }
+
+    public event PropertyChangedEventHandler? PropertyChanged;
 }
 
 /// <summary>
@@ -18,6 +40,7 @@ public class Contact
 /// </summary>
 public class CallLog
 {
+    [PrimaryKey, AutoIncrement]
     public int Id { get; set; }
     public string? CampaignId { get; set; }
     public string? RecipientId { get; set; }
@@ -26,6 +49,13 @@ public class CallLog
     public bool IsAnswered { get; set; }
     public int DurationSeconds { get; set; }
     public DateTime Timestamp { get; set; }
+    /// <summary>
+    /// Talk time from answer to hang-up; zero for a call that never connected.
+    /// </summary>
+    public TimeSpan Duration { get; set; }
+    public bool IsMissed { get; set; }
+    public CallType CallType { get; set; }
+    public string? CallerName { get; set; }
 }
 
 public class SmsLog
@@ -45,6 +75,7 @@ public class SmsLog
 /// </summary>
 public class BulkCallCampaign
 {
+    [PrimaryKey]
     public string Id { get; set; } = string.Empty;
     public BulkCallCampaignStatus Status { get; set; } = BulkCallCampaignStatus.Draft;
     /// <summary>
@@ -88,6 +119,7 @@ public class BulkCallCampaign
 /// </summary>
 public class BulkCallRecipient
 {
+    [PrimaryKey]
     public string Id { get; set; } = string.Empty;
     public string CampaignId { get; set; } = string.Empty;
     /// <summary>
