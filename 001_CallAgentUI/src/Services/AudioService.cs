@@ -464,10 +464,9 @@ namespace CallAgent.UI.Services
 
                 // Overflow discards audio instead of throwing, so a stalled output drops at most
                 // the excess beyond 500 ms and the input callback keeps running.
-                var buffer = new BufferedWaveProvider(newWaveIn.WaveFormat)
+                var buffer = new BufferedWaveProvider(newWaveIn.WaveFormat, TimeSpan.FromMilliseconds(500))
                 {
-                    DiscardOnBufferOverflow = true,
-                    BufferDuration = TimeSpan.FromMilliseconds(500)
+                    DiscardOnBufferOverflow = true
                 };
 
                 newWaveIn.DataAvailable += (s, e) =>
@@ -510,7 +509,7 @@ namespace CallAgent.UI.Services
                 var newWaveOut = new WaveOutEvent
                 {
                     DeviceNumber = outputIdx,
-                    DesiredLatency = 100,
+                    BufferMilliseconds = 50, // two buffers: 100 ms latency
                     Volume = safeOutputVolume
                 };
                 newWaveOut.Init(buffer);

@@ -9,15 +9,10 @@ using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using CallAgent.Core.Interfaces;
 using CallAgent.Core.Models;
-using CallAgent.Core.Configuration;
-using CallAgent.Core.Exceptions;
-using CallAgent.Core.Activation;
-using CallAgent.Core.Networking;
 using CallAgent.Core.Updates;
 using CallAgent.UI.ViewModels;
 using System.Windows;
 using System.Runtime.CompilerServices;
-using CallAgent.Core.Diagnostics;
 
 namespace CallAgent.UI.Services;
 

@@ -629,7 +629,7 @@ public partial class BulkCallViewModel : ObservableObject
                     campaign.ModuleAudioName,
                     campaign.InternalPlaybackSeconds,
                     campaign.OutputDevice,
-                    campaign.OutputVolume,
+                    (float)campaign.OutputVolume,
                     campaign.ApplyNoiseReduction,
                     campaign.SendFollowUpSms,
                     campaign.FollowUpSmsMessage,

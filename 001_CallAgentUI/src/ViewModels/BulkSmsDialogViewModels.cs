@@ -43,14 +43,14 @@ public partial class BulkSmsRecipientRowViewModel : ObservableObject
     public void Refresh()
     {
         // The switch default maps any status value outside the listed ones to the same "unknown"
-        // label as Unknown, so the row never shows an empty status.
+        // label as DeliveryUncertain, so the row never shows an empty status.
         StatusText = Model.Status switch
         {
             BulkSmsRecipientStatus.Pending => "در انتظار",
-            BulkSmsRecipientStatus.Sending => "در حال ارسال",
-            BulkSmsRecipientStatus.Success => "ارسال شد",
+            BulkSmsRecipientStatus.Running => "در حال ارسال",
+            BulkSmsRecipientStatus.Succeeded => "ارسال شد",
             BulkSmsRecipientStatus.Failed => "ناموفق",
-            BulkSmsRecipientStatus.Unknown => "نامشخص",
+            BulkSmsRecipientStatus.DeliveryUncertain => "نامشخص",
             BulkSmsRecipientStatus.Cancelled => "لغو شد",
             _ => "نامشخص"
         };

@@ -262,7 +262,7 @@ public partial class BulkSmsViewModel : ObservableObject
         var confirmed = await DialogHelper.ShowConfirm(
             $"ارسال پیامک انبوه برای {recipients.Count} گیرنده شروع شود؟\nبرآورد مصرف: {estimatedSegments} Segment پیامک.\nعملیات پس از شروع به‌صورت صف‌بندی‌شده اجرا می‌شود.",
             title: "تأیید شروع ارسال",
-            confirmButtonText: "شروع ارسال");
+            confirmText: "شروع ارسال");
         if (!confirmed) return;
 
         var campaign = new BulkSmsCampaign
@@ -634,8 +634,8 @@ public partial class BulkSmsViewModel : ObservableObject
         var confirmed = await DialogHelper.ShowConfirm(
             "کمپین نیمه‌تمام لغو شود؟\nپیام‌هایی که قبلاً ارسال شده‌اند دست‌نخورده می‌مانند و گیرنده‌های در انتظار دیگر ارسال نخواهند شد.",
             title: "تأیید حذف",
-            confirmButtonText: "حذف",
-            isDanger: true);
+            confirmText: "حذف",
+            destructive: true);
         if (!confirmed) return;
 
         try

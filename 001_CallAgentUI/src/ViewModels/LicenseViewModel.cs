@@ -96,10 +96,10 @@ public partial class LicenseViewModel : ObservableObject
         {
             LicenseStatus.Valid => "لایسنس معتبر است",
             LicenseStatus.Expired => "اعتبار لایسنس به پایان رسیده است",
-            LicenseStatus.HardwareIdMismatch => "خطای عدم تطابق سخت‌افزاری",
-            LicenseStatus.ClockTamper => "خطا در ساعت سیستم شناسایی شد",
+            LicenseStatus.HardwareMismatch => "خطای عدم تطابق سخت‌افزاری",
+            LicenseStatus.TimeTampered => "خطا در ساعت سیستم شناسایی شد",
             LicenseStatus.Invalid => "لایسنس نامعتبر است",
-            LicenseStatus.NotFound => "نرم‌افزار فعال نشده است",
+            LicenseStatus.NoLicense => "نرم‌افزار فعال نشده است",
             _ => "وضعیت نامشخص"
         };
     }

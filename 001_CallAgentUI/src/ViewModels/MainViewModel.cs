@@ -228,7 +228,7 @@ public partial class MainViewModel : ObservableObject
                 _logger.LogInformation("Call state changed: {State}", state);
                 switch (state)
                 {
-                    case CallState.Active:
+                    case CallState.Connected:
                         _ringtoneService.StopRingtone();
                         IsCallActive = true;
                         CurrentCallStatus = "در حال مکالمه";
@@ -252,7 +252,7 @@ public partial class MainViewModel : ObservableObject
                         // Dialing is also reported during incoming-call handling. The modal opens
                         // here only for calls not logged as incoming, so an incoming call doesn't
                         // get a second, outgoing-style window.
-                        if (_callLogService.GetCurrentCallType() != CallAgent.Core.Enums.CallType.Incoming)
+                        if (_callLogService.GetCurrentCallType() != CallAgent.Core.Enums.CallType.AutoAnswer)
                         {
                             // فراخواند مودال فقط در صورت تماس خروجی
                             ShowCallModal(currentNum, isOutgoing: true);
@@ -266,15 +266,15 @@ public partial class MainViewModel : ObservableObject
                         break;
 
                     case CallState.Idle:
-                    case CallState.Ended:
-                    case CallState.Missed:
-                    case CallState.Rejected:
+                    case CallState.Disconnected:
+                    case CallState.NoAnswer:
+                    case CallState.Busy:
                         _ringtoneService.StopRingtone();
                         IsCallActive = false;
                         CurrentCallStatus = "آماده تماس";
                         _headerCallTimer.Stop();
                         CallDuration = "00:00";
-                        modalStatus = state == CallState.Ended ? "تماس قطع شد" : "آماده تماس";
+                        modalStatus = state == CallState.Disconnected ? "تماس قطع شد" : "آماده تماس";
 
                         // Close modal if open
                         _callModal?.Close();
@@ -522,7 +522,7 @@ public partial class MainViewModel : ObservableObject
                         if (IsCallActive)
                         {
                             // While a call is active, only the update info is kept and a
-                            // notification is raised. The Idle/Ended/Missed/Rejected branch of the
+                            // notification is raised. The Idle/Disconnected/NoAnswer/Busy branch of the
                             // call-state handler shows the window later.
                             _pendingUpdateInfo = updateInfo;
                             NotificationService.AddNotification("بروزرسانی آماده است", "نسخه جدید دریافت شد و پس از پایان تماس آماده نصب است.", NotificationType.Information);
@@ -728,7 +728,7 @@ public partial class MainViewModel : ObservableObject
                     // dispatcher below.
                     await AutoRejectIncomingCallAsync(phoneNumber).ConfigureAwait(false);
                     return;
-                case IncomingCallMode.AutoAnswer:
+                case IncomingCallMode.AutoAnswerWithBulkAudio:
                     if (await _callViewModel.TryAutoAnswerIncomingAsync(phoneNumber).ConfigureAwait(false))
                     {
                         return;

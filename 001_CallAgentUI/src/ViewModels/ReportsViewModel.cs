@@ -145,7 +145,7 @@ public partial class ReportsViewModel : ObservableObject
             "MainDialogHost",
             "تأیید حذف",
             "حذف",
-            isDestructive: true
+            destructive: true
         );
 
         if (!confirmed)

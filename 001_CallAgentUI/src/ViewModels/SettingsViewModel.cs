@@ -53,7 +53,7 @@ public partial class SettingsViewModel : ObservableObject, IDisposable
             "رد خودکار",
             "تمام تماس‌های ورودی بدون نمایش پنجره تماس رد می‌شوند."),
         new IncomingCallModeOption(
-            IncomingCallMode.AutoAnswerVoice,
+            IncomingCallMode.AutoAnswerWithBulkAudio,
             "پاسخ خودکار و پخش پیام صوتی",
             "همان Voice انتخاب‌شده در تماس انبوه پخش می‌شود و پس از پایان پیام تماس قطع می‌شود.")
     };

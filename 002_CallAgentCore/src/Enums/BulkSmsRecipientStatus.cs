@@ -9,6 +9,6 @@ public enum BulkSmsRecipientStatus
     Running,
     Succeeded,
     Failed,
-    Unknown,
+    DeliveryUncertain,
     Cancelled
 }

@@ -9,6 +9,6 @@ public enum OutboundSmsJobStatus
     Running,
     Succeeded,
     Failed,
-    Unknown,
+    DeliveryUncertain,
     Cancelled
 }

@@ -1,0 +1,20 @@
+using CallAgent.Core.Enums;
+
+namespace CallAgent.UI.Services;
+
+/// <summary>The outbound SMS queue the local API and bulk SMS campaigns send through.</summary>
+public interface IOutboundSmsQueueService
+{
+    /// <summary>Queues a message and returns its job id; a bad destination throws ArgumentException.</summary>
+    Task<string> QueueAsync(string phoneNumber, string message, string source);
+
+    /// <summary>Queues a message and waits until it is sent; throws when sending fails or is uncertain.</summary>
+    Task QueueAndWaitAsync(
+        string phoneNumber,
+        string message,
+        string source,
+        OutboundSmsJobPriority priority,
+        CancellationToken cancellationToken,
+        string? campaignId = null,
+        string? campaignRecipientId = null);
+}
