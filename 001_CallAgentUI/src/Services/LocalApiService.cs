@@ -99,7 +99,7 @@ public sealed class LocalApiService : IDisposable, IAsyncDisposable
                 baudRate = _simService.ConnectedBaudRate,
                 model = _simService.ModelName,
             }));
-            app.MapPost("/api/v1/sms", HandleSendSmsAsync);
+            app.MapPost("/api/v1/sms", (Delegate)HandleSendSmsAsync);
             app.MapGet("/api/v1/jobs/{jobId}", (string jobId) => HandleGetJobAsync(jobId));
 
             // Stored before starting, so dispose can still stop and release the app if StartAsync

@@ -42,7 +42,7 @@ public partial class NotificationService : ObservableObject
         if (dispatcher == null || dispatcher.CheckAccess())
             Add(notification);
         else
-            dispatcher.BeginInvoke(() => Add(notification));
+            dispatcher.InvokeAsync(() => Add(notification));
     }
 
     private void Add(AppNotification notification)
