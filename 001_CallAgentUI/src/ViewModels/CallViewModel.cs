@@ -289,6 +289,10 @@ public partial class CallViewModel : ObservableObject
                     await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(moduleSeconds)), callEnded.Task);
                     await _simService.StopInternalAmrAsync();
                 }
+                else
+                {
+                    _logger.LogWarning("Module file {FileName} could not be played", moduleFile);
+                }
             }
             else
             {
@@ -297,8 +301,13 @@ public partial class CallViewModel : ObservableObject
                 _audioService.PlaybackStopped += onStopped;
                 try
                 {
-                    await _audioService.PlayAsync(localFile!, outputDevice!, AudioSettingsService.Load().OutputVolume);
-                    await Task.WhenAny(playbackEnded.Task, callEnded.Task);
+                    // PlayAsync completes once playback has started; PlaybackStopped marks its end.
+                    var playback = _audioService.PlayAsync(localFile!, outputDevice!, AudioSettingsService.Load().OutputVolume);
+                    if (await Task.WhenAny(playback, callEnded.Task) == playback)
+                    {
+                        await playback;
+                        await Task.WhenAny(playbackEnded.Task, callEnded.Task);
+                    }
                 }
                 finally
                 {
