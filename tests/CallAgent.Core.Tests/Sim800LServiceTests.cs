@@ -214,7 +214,11 @@ public sealed class Sim800LServiceTests : IDisposable
         }
     }
 
-    private async Task Connect() => Assert.True(await _modem.InitializeAsync(), "no modem found");
+    private async Task Connect()
+    {
+        await Control("state");
+        Assert.True(await _modem.InitializeAsync(), "no modem found");
+    }
 
     private static async Task<JsonElement> State() => JsonDocument.Parse(await Control("state")).RootElement;
 

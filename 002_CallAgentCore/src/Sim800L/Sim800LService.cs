@@ -54,6 +54,8 @@ public sealed class Sim800LService : ISim800LService, IDisposable
     public async Task<bool> InitializeAsync(string? specificPort = null)
     {
         HandleDisconnected();
+        // The earlier port is released before any open, since a COM port admits one user.
+        Interlocked.Exchange(ref _connector, null)?.Dispose();
 
         var candidates = new List<(string Port, int Baud)>();
         var lastBaud = _settings.LastBaudRate;
@@ -231,6 +233,7 @@ public sealed class Sim800LService : ISim800LService, IDisposable
     {
         if (!PhoneHelper.IsDialablePhoneNumber(phoneNumber))
             throw new ArgumentException("Not a dialable number.", nameof(phoneNumber));
+        if (!IsConnected) throw new InvalidOperationException("The module is not connected.");
         var dial = new string(phoneNumber.Where(c => char.IsAsciiDigit(c) || c == '+').ToArray());
 
         int call;
