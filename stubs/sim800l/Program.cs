@@ -167,7 +167,11 @@ sealed class Modem
                     {
                         var line = Encoding.UTF8.GetString(_buffer.ToArray()).Trim();
                         _buffer.Clear();
-                        if (line.Length > 0) Command(line);
+                        if (line.Length > 0)
+                        {
+                            try { Command(line); }
+                            catch (Exception ex) { Console.Error.WriteLine("command failed: " + ex.Message); Error(); }
+                        }
                     }
                     else _buffer.Add(b);
                     break;

@@ -18,9 +18,12 @@ public class PduHelperTests
     }
 
     [Fact]
-    public void DecodeDeliver_ReadsSenderTimeAndSevenBitText()
+    public void Pdus_MatchTheCommonlyPublishedExamples()
     {
-        // A commonly published SMS-DELIVER example: SMSC +27381000015, sender 27838890001.
+        // SMS-SUBMIT of "hellohello" to +46708251358 (default SMSC, no validity period).
+        Assert.Equal(new[] { "0001000B916407281553F800000AE8329BFD4697D9EC37" }, PduHelper.CreateSubmitPdus("+46708251358", "hellohello"));
+
+        // SMS-DELIVER: SMSC +27381000015, sender 27838890001.
         var (sender, text, time) = PduHelper.DecodeDeliver("07917283010010F5040BC87238880900F10000993092516195800AE8329BFD4697D9EC37");
 
         Assert.Equal("27838890001", sender);
