@@ -2,7 +2,7 @@
 # Part of the SIM800L stand-in (stubs/sim800l): runs the command given to it with the stand-in
 # modem on a serial port that SerialPort.GetPortNames() lists. In a private mount namespace it
 # mounts a tmpfs on /sys/class/tty (where only the stand-in's port is listed), builds the DTR/RTS
-# shim (ptyshim.c) and the stand-in, starts the stand-in (socat links a pty at /dev/ttyUSB<n>),
+# shim (ptyshim.c) and the stand-in, starts the stand-in (socat links a pty at /dev/ttyUSB<pid>),
 # and runs the command with LD_PRELOAD set to the shim and SIM800L_CONTROL_PORT set to the
 # stand-in's control port on 127.0.0.1. Returns the command's exit code. Needs root, the .NET SDK,
 # socat and gcc.  Example: bash stubs/sim800l/with-modem.sh dotnet test CallAgent.sln
@@ -21,11 +21,13 @@ if ! dotnet build "$here/Sim800LStandIn.csproj" -nologo -v q -o "$work/standin" 
 fi
 
 mount -t tmpfs tmpfs /sys/class/tty
-n=0; while [ -e "/dev/ttyUSB$n" ] || [ -L "/dev/ttyUSB$n" ]; do n=$((n + 1)); done
+# /dev is shared with other runs, so the port is numbered after this process.
+n=$$; while [ -e "/dev/ttyUSB$n" ] || [ -L "/dev/ttyUSB$n" ]; do n=$((n + 1)); done
 export SIM800L_PORT="/dev/ttyUSB$n"
 dotnet "$work/standin/Sim800LStandIn.dll" "$work/control-port" 2>"$work/standin.log" &
 standin=$!
-trap 'kill "$standin" 2>/dev/null; wait "$standin" 2>/dev/null; rm -f "$SIM800L_PORT"' EXIT
+# The work folder (build, log) is kept only when the command failed.
+trap 'kill "$standin" 2>/dev/null; wait "$standin" 2>/dev/null; rm -f "$SIM800L_PORT"; [ "${rc:-1}" = 0 ] && rm -rf "$work"' EXIT
 
 for _ in $(seq 300); do
   [ -s "$work/control-port" ] && [ -e "$SIM800L_PORT" ] && break
@@ -38,4 +40,5 @@ echo "SIM800L stand-in: port $SIM800L_PORT, control 127.0.0.1:$SIM800L_CONTROL_P
 
 set +e
 LD_PRELOAD="$work/ptyshim.so${LD_PRELOAD:+:$LD_PRELOAD}" "$@"
-exit $?
+rc=$?
+exit $rc
