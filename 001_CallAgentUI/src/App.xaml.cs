@@ -68,7 +68,7 @@ public partial class App : Application
             _services.GetRequiredService<ICallLogService>();
             _services.GetRequiredService<ISmsStorageService>();
 
-            await _services.GetRequiredService<OutboundSmsQueueService>().ResumePendingJobsAsync();
+            await _services.GetRequiredService<IOutboundSmsQueueService>().ResumePendingJobsAsync();
             _localApi = _services.GetRequiredService<LocalApiService>();
             await _localApi.StartAsync();
 
@@ -117,13 +117,11 @@ public partial class App : Application
         services.AddSingleton<IAudioDeviceService, AudioDeviceService>();
         services.AddSingleton<AudioDeviceMonitor>();
         services.AddSingleton<AudioDevicePreferenceService>();
-        services.AddSingleton<ModemJobScheduler>();
-        services.AddSingleton<IModemJobScheduler>(sp => sp.GetRequiredService<ModemJobScheduler>());
-        services.AddSingleton<OutboundSmsQueueService>();
-        services.AddSingleton<IOutboundSmsQueueService>(sp => sp.GetRequiredService<OutboundSmsQueueService>());
+        services.AddSingleton<IModemJobScheduler, ModemJobScheduler>();
+        services.AddSingleton<IOutboundSmsQueueService, OutboundSmsQueueService>();
         services.AddSingleton<IBulkCallAttemptService, BulkCallAttemptService>();
         services.AddSingleton<CallAgent.Core.Updates.IUpdateService>(sp =>
-            new UpdateService(UpdateFeedAddress, sp.GetRequiredService<ILogger<UpdateService>>()));
+            new UpdateService(UpdateService.DefaultManifestUrl, sp.GetRequiredService<ILogger<UpdateService>>()));
         services.AddSingleton<LocalApiCredentialService>();
         services.AddSingleton<LocalApiService>();
 

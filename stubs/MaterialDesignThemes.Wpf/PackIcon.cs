@@ -21,6 +21,8 @@ public class PackIcon : Control
 public enum PackIconKind
 {
     AlertOutline,
+    DeleteOutline,
     Phone,
+    PhoneIncoming,
     PhoneOutgoing,
 }
