@@ -4,7 +4,6 @@ using CallAgent.Core.Interfaces;
 using CallAgent.Core.Licensing;
 using CallAgent.Core.Sim800L;
 using CallAgent.UI.Services;
-using CallAgent.UI.Services.Audio;
 using CallAgent.UI.ViewModels;
 using CallAgent.UI.Views;
 using Microsoft.Extensions.DependencyInjection;
@@ -113,8 +112,6 @@ public partial class App : Application
         services.AddSingleton<NotificationService>();
         services.AddSingleton<IRingtoneService, RingtoneService>();
         services.AddSingleton<IAudioService, AudioService>();
-        services.AddSingleton<IVoiceCaptureService, VoiceCaptureService>();
-        services.AddSingleton<IAudioDeviceService, AudioDeviceService>();
         services.AddSingleton<AudioDeviceMonitor>();
         services.AddSingleton<AudioDevicePreferenceService>();
         services.AddSingleton<IModemJobScheduler, ModemJobScheduler>();
@@ -151,12 +148,13 @@ public partial class App : Application
     /// </summary>
     private async Task<bool> PassLicenceGateAsync()
     {
-        var (status, _) = await _services!.GetRequiredService<LicenseService>().ValidateLicenseAsync();
+        var services = _services!;
+        var (status, _) = await services.GetRequiredService<LicenseService>().ValidateLicenseAsync();
         if (status == LicenseStatus.Valid)
             return true;
 
-        _logger!.LogWarning("Licence status at start: {Status}", status);
-        var window = new LicenseWindow(_services.GetRequiredService<LicenseViewModel>());
+        _logger!.LogWarning("Licence status: {Status}", status);
+        var window = new LicenseWindow(services.GetRequiredService<LicenseViewModel>());
         return window.ShowDialog() == true;
     }
 
