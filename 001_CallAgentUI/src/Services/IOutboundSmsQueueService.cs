@@ -17,4 +17,7 @@ public interface IOutboundSmsQueueService
         CancellationToken cancellationToken,
         string? campaignId = null,
         string? campaignRecipientId = null);
+
+    /// <summary>Run once at start: marks jobs left Running as DeliveryUncertain and sends the pending ones.</summary>
+    Task ResumePendingJobsAsync();
 }
