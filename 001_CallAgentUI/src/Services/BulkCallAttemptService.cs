@@ -86,8 +86,9 @@ public sealed class BulkCallAttemptService : IBulkCallAttemptService
                 return new BulkCallAttemptResult(BulkCallRecipientStatus.Failed, false, 0, null, ex.Message);
             }
 
-            // The ring timeout counts from the dial; whatever is left of it bounds the wait.
-            var remaining = ringTimeout - (DateTime.UtcNow - dialStarted);
+            // The driver ends an unanswered dial after the ring timeout (NoAnswer); this wait, a
+            // little longer, only stops the attempt if that end never arrives.
+            var remaining = ringTimeout + TimeSpan.FromSeconds(5) - (DateTime.UtcNow - dialStarted);
             var timeout = Task.Delay(remaining > TimeSpan.Zero ? remaining : TimeSpan.Zero);
             await Task.WhenAny(connected.Task, ended.Task, timeout).ConfigureAwait(false);
 
