@@ -6,9 +6,9 @@ namespace CallAgent.UI.Tests;
 
 public class BulkCallAttemptServiceTests
 {
-    private static BulkCallAttemptOptions Options(int ringSeconds, string followUp) => new(
+    private static BulkCallAttemptOptions Options(int ringSeconds, string followUp, int minimumForSms) => new(
         ringSeconds, UseInternalModuleAudio: true, null, "hello.amr", InternalPlaybackSeconds: 1, "", 1f, false,
-        SendFollowUpSms: true, followUp, MinimumDurationForSms: 1, "campaign", "recipient");
+        SendFollowUpSms: true, followUp, minimumForSms, "campaign", "recipient");
 
     [Fact]
     public async Task Plays_module_audio_when_answered_then_sends_the_follow_up_and_reports_busy_and_no_answer()
@@ -19,9 +19,9 @@ public class BulkCallAttemptServiceTests
         Assert.True(await app.Modem.UploadAmrFileAsync(amr, "hello.amr"));
         var followUp = "thanks " + Guid.NewGuid().ToString("N")[..8];
 
-        async Task<BulkCallAttemptResult> Call(string number, int ringSeconds, string? network)
+        async Task<BulkCallAttemptResult> Call(string number, int ringSeconds, string? network, int minimumForSms = 1)
         {
-            var attempt = app.BulkCalls.ExecuteAsync(number, "Contact", Options(ringSeconds, followUp), CancellationToken.None);
+            var attempt = app.BulkCalls.ExecuteAsync(number, "Contact", Options(ringSeconds, followUp, minimumForSms), CancellationToken.None);
             await Until(async () => (await State()).GetProperty("call").GetString() == "dialing");
             if (network is not null) await Control(network);
             if (network == "answer")
@@ -42,7 +42,10 @@ public class BulkCallAttemptServiceTests
         Assert.Equal(BulkCallRecipientStatus.Busy, (await Call("09121110002", 30, "busy")).Status);
         var unanswered = await Call("09121110003", 1, null);
         Assert.Equal((BulkCallRecipientStatus.NoAnswer, false), (unanswered.Status, unanswered.WasConnected));
+        // Talk time under the campaign's minimum sends no follow-up.
+        Assert.Equal(BulkCallRecipientStatus.Connected, (await Call("09121110004", 30, "answer", minimumForSms: 60)).Status);
         Assert.Empty(await SentTo("09121110002"));
         Assert.Empty(await SentTo("09121110003"));
+        Assert.Empty(await SentTo("09121110004"));
     }
 }
