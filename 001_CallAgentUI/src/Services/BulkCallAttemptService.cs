@@ -143,10 +143,20 @@ public sealed class BulkCallAttemptService : IBulkCallAttemptService
 
             if (string.IsNullOrWhiteSpace(options.LocalAudioFilePath))
                 return "No audio file was chosen.";
-            var playback = _audio.PlayAsync(options.LocalAudioFilePath, options.OutputDevice, options.OutputVolume);
-            if (await Task.WhenAny(playback, hungUp).ConfigureAwait(false) == hungUp)
-                _audio.Stop();
-            await playback.ConfigureAwait(false);
+            var stopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            Action onStopped = () => stopped.TrySetResult();
+            _audio.PlaybackStopped += onStopped;
+            try
+            {
+                // PlayAsync completes once playback has started; PlaybackStopped marks its end.
+                await _audio.PlayAsync(options.LocalAudioFilePath, options.OutputDevice, options.OutputVolume).ConfigureAwait(false);
+                if (await Task.WhenAny(stopped.Task, hungUp).ConfigureAwait(false) == hungUp)
+                    _audio.Stop();
+            }
+            finally
+            {
+                _audio.PlaybackStopped -= onStopped;
+            }
             return null;
         }
         catch (Exception ex)
