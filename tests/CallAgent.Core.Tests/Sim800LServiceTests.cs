@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using CallAgent.Core.Interfaces;
 using CallAgent.Core.Sim800L;
@@ -87,7 +84,7 @@ public sealed class Sim800LServiceTests : IDisposable
 
         Assert.Equal(new[] { CallState.Dialing, CallState.Connected, CallState.Disconnected }, _states);
         Assert.Equal("idle", (await State()).GetProperty("call").GetString());
-        var log = Assert.Single(await Until(async () => await _db.GetCallLogsAsync()));
+        var log = Assert.Single(await UntilAny(_db.GetCallLogsAsync));
         Assert.Equal("+989121234567", log.PhoneNumber);
         Assert.False(log.IsIncoming || log.IsMissed);
         Assert.InRange(log.Duration, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(10));
@@ -123,7 +120,7 @@ public sealed class Sim800LServiceTests : IDisposable
 
         Assert.Equal(new[] { "+989351112233" }, callers);
         Assert.Equal(new[] { CallState.Ringing, CallState.Disconnected }, _states);
-        var log = Assert.Single(await Until(async () => await _db.GetCallLogsAsync()));
+        var log = Assert.Single(await UntilAny(_db.GetCallLogsAsync));
         Assert.True(log.IsIncoming && log.IsMissed);
         Assert.Equal(TimeSpan.Zero, log.Duration);
     }
@@ -220,36 +217,7 @@ public sealed class Sim800LServiceTests : IDisposable
         Assert.True(await _modem.InitializeAsync(), "no modem found");
     }
 
-    private static async Task<JsonElement> State() => JsonDocument.Parse(await Control("state")).RootElement;
-
-    /// <summary>Sends one line to the stand-in's control connection and returns what follows its "OK".</summary>
-    private static async Task<string> Control(string command)
-    {
-        var port = Environment.GetEnvironmentVariable("SIM800L_CONTROL_PORT")
-            ?? throw new InvalidOperationException("No SIM800L stand-in: run the tests under stubs/sim800l/with-modem.sh.");
-        using var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, int.Parse(port));
-        var stream = client.GetStream();
-        await stream.WriteAsync(Encoding.UTF8.GetBytes(command + "\n"));
-        var reply = await new StreamReader(stream, Encoding.UTF8).ReadLineAsync() ?? string.Empty;
-        Assert.StartsWith("OK", reply);
-        return reply.Length > 3 ? reply[3..] : string.Empty;
-    }
-
-    private static async Task Until(Func<bool> condition, int timeoutMs = 5000) =>
-        await Until(() => Task.FromResult(condition()), timeoutMs);
-
-    private static async Task Until(Func<Task<bool>> condition, int timeoutMs = 5000)
-    {
-        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!await condition())
-        {
-            Assert.True(DateTime.UtcNow < until, "timed out waiting for the modem");
-            await Task.Delay(50);
-        }
-    }
-
-    private static async Task<List<T>> Until<T>(Func<Task<List<T>>> read)
+    private static async Task<List<T>> UntilAny<T>(Func<Task<List<T>>> read)
     {
         List<T> items = new();
         await Until(async () => (items = await read()).Count > 0);

@@ -1,9 +1,10 @@
 using System.Runtime.CompilerServices;
 
-// HOME is process-wide and the local API has one fixed port, so tests run one at a time.
+// Every test points HOME at its own folder, HOME is process-wide, and the modem stand-in and the
+// local API's port are one each, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace CallAgent.UI.Tests;
+namespace CallAgent.Tests;
 
 /// <summary>
 /// Gives each test a fresh temporary home, under which AppConstants' data folders are made.
@@ -15,7 +16,7 @@ internal static class TestHome
 
     internal static string New()
     {
-        var home = Path.Combine(Path.GetTempPath(), "callagent-ui-tests", Guid.NewGuid().ToString("N"));
+        var home = Path.Combine(Path.GetTempPath(), "callagent-tests", Guid.NewGuid().ToString("N"));
         // GetFolderPath gives an empty path for a folder that does not exist.
         Directory.CreateDirectory(Path.Combine(home, ".config"));
         Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
