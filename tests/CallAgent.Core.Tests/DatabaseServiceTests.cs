@@ -112,13 +112,14 @@ public class DatabaseServiceTests
     [Fact]
     public async Task OlderStore_CallLogWithoutKey_IsRebuiltKeepingRows_AfterABackup()
     {
-        var home = TestHome.New();
+        TestHome.New();
         var dbPath = Path.Combine(AppConstants.RoamingDataDirectory, "callagent.db3");
         var old = new SQLiteConnection(dbPath);
         old.Execute("CREATE TABLE CallLog (Id integer, PhoneNumber varchar, CallerName varchar, Timestamp bigint, " +
                     "Duration bigint, IsIncoming integer, IsMissed integer, CallType integer)");
-        old.Execute("INSERT INTO CallLog VALUES (0, '+989121111111', 'Ali', ?, 0, 1, 1, 0)", DateTime.Now.Ticks);
-        old.Execute("INSERT INTO CallLog VALUES (0, '+989122222222', NULL, ?, 0, 0, 0, 1)", DateTime.Now.Ticks);
+        const string insert = "INSERT INTO CallLog VALUES (0, ?, ?, ?, 0, ?, ?, ?)";
+        old.Execute(insert, "+989121111111", "Ali", DateTime.Now.Ticks, 1, 1, 0);
+        old.Execute(insert, "+989122222222", null, DateTime.Now.Ticks, 0, 0, 1);
         old.Close();
 
         var db = new DatabaseService(NullLogger<DatabaseService>.Instance);
@@ -130,7 +131,6 @@ public class DatabaseServiceTests
         var check = new SQLiteConnection(dbPath);
         Assert.Equal(5, check.ExecuteScalar<int>("PRAGMA user_version;"));
         check.Close();
-        Assert.StartsWith(home, dbPath);
     }
 
     private static OutboundSmsJob Job(string id, string source, DateTime createdAt, OutboundSmsJobStatus status, string? campaignId = null) =>

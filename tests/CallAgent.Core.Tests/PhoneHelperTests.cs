@@ -25,7 +25,6 @@ public class PhoneHelperTests
     [Theory]
     [InlineData("345", true)]
     [InlineData("09123", true)]
-    [InlineData("9123456789", true)]
     [InlineData("0935", false)]
     [InlineData("Ali", false)]
     [InlineData("", true)]

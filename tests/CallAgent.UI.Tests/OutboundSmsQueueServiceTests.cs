@@ -42,5 +42,9 @@ public class OutboundSmsQueueServiceTests
         Assert.Equal(OutboundSmsJobStatus.DeliveryUncertain, (await app.Database.GetOutboundSmsJobAsync(running.Id))!.Status);
         await Until(async () => (await app.Database.GetOutboundSmsJobAsync(pending.Id))!.Status == OutboundSmsJobStatus.Succeeded);
         Assert.Equal(new[] { text }, await SentTo("+989121230000"));
+        // The sent message is stored for the SMS screen and report.
+        await Until(async () => (await app.Database.GetSmsMessagesAsync()).Any(m => m.Content == text));
+        var stored = Assert.Single(await app.Database.GetSmsMessagesAsync(), m => m.Content == text);
+        Assert.Equal(("+989121230000", false), (stored.PhoneNumber, stored.IsIncoming));
     }
 }

@@ -6,17 +6,7 @@ public static class FfmpegLocator
     /// <summary>The bundled ffmpeg's full path, or null when none is shipped.</summary>
     public static string? TryGetBundledPath()
     {
-        var fileName = OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg";
-        var baseDir = AppContext.BaseDirectory;
-        foreach (var path in new[]
-                 {
-                     Path.Combine(baseDir, fileName),
-                     Path.Combine(baseDir, "tools", "ffmpeg", fileName),
-                 })
-        {
-            if (File.Exists(path))
-                return path;
-        }
-        return null;
+        var path = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg");
+        return File.Exists(path) ? path : null;
     }
 }

@@ -1,4 +1,5 @@
 using CallAgent.Core.Enums;
+using CallAgent.Core.Models;
 
 namespace CallAgent.UI.Services;
 
@@ -17,6 +18,9 @@ public interface IOutboundSmsQueueService
         CancellationToken cancellationToken,
         string? campaignId = null,
         string? campaignRecipientId = null);
+
+    /// <summary>Raised when a sent message has been stored (IsIncoming false).</summary>
+    event Action<SmsMessage>? OnSmsSent;
 
     /// <summary>Run once at start: marks jobs left Running as DeliveryUncertain and sends the pending ones.</summary>
     Task ResumePendingJobsAsync();

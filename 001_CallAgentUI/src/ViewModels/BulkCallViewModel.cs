@@ -8,6 +8,7 @@ using CallAgent.Core.Models;
 using CallAgent.UI.Helpers;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.Logging;
 using Application = System.Windows.Application;
 
@@ -38,6 +39,7 @@ public partial class BulkCallViewModel : ObservableObject
     /// Ensures the disconnect warning is shown only once per pause; Resume and Start reset it.
     /// </summary>
     private bool _disconnectPauseAnnounced;
+    private bool _contactsReloadQueued;
 
     [ObservableProperty] private ObservableCollection<BulkCallContactItem> _availableContacts = new();
     [ObservableProperty] private ObservableCollection<BulkCallRecipientRowViewModel> _currentRecipients = new();
@@ -125,6 +127,8 @@ public partial class BulkCallViewModel : ObservableObject
         _logger = logger;
         _simService.OnConnectionStatusChanged += HandleConnectionStatusChanged;
         _audioViewModel.PropertyChanged += HandleAudioSettingsPropertyChanged;
+        WeakReferenceMessenger.Default.Register<ContactAddedMessage>(this, (_, _) => QueueContactsReload());
+        WeakReferenceMessenger.Default.Register<ContactDeletedMessage>(this, (_, _) => QueueContactsReload());
         // Event handlers are attached before initialization, so a connection change during loading
         // is still handled.
         _initializationTask = InitializeAsync();
@@ -458,6 +462,21 @@ public partial class BulkCallViewModel : ObservableObject
     {
         if (IsBulkCalling) return;
         await LoadContactsAsync();
+    }
+
+    /// <summary>
+    /// A contact added or deleted on the contacts screen reloads this list once: an import
+    /// announces every contact in one dispatcher call, and the reload queued behind it runs after.
+    /// </summary>
+    private void QueueContactsReload()
+    {
+        if (_contactsReloadQueued) return;
+        _contactsReloadQueued = true;
+        Application.Current.Dispatcher.InvokeAsync(async () =>
+        {
+            _contactsReloadQueued = false;
+            await RefreshContacts();
+        });
     }
 
     [RelayCommand]

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using CallAgent.Core;
 using CallAgent.Core.Enums;
 using CallAgent.Core.Interfaces;
@@ -25,6 +26,7 @@ public partial class BulkSmsViewModel : ObservableObject
     private volatile bool _pauseRequested;
     private volatile bool _cancelRequested;
     private bool _disconnectPauseAnnounced;
+    private bool _contactsReloadQueued;
 
     [ObservableProperty] private ObservableCollection<BulkSmsContactItem> _availableContacts = new();
     [ObservableProperty] private ObservableCollection<BulkSmsRecipientRowViewModel> _currentRecipients = new();
@@ -70,6 +72,8 @@ public partial class BulkSmsViewModel : ObservableObject
         _logger = logger;
         _simService.OnConnectionStatusChanged += HandleConnectionStatusChanged;
         _initializationTask = InitializeAsync();
+        WeakReferenceMessenger.Default.Register<ContactAddedMessage>(this, (_, _) => QueueContactsReload());
+        WeakReferenceMessenger.Default.Register<ContactDeletedMessage>(this, (_, _) => QueueContactsReload());
     }
 
     public int MessageCharacterCount => MessageText?.Length ?? 0;
@@ -219,6 +223,21 @@ public partial class BulkSmsViewModel : ObservableObject
     {
         if (IsBulkSending) return;
         await LoadContactsAsync();
+    }
+
+    /// <summary>
+    /// A contact added or deleted on the contacts screen reloads this list once: an import
+    /// announces every contact in one dispatcher call, and the reload queued behind it runs after.
+    /// </summary>
+    private void QueueContactsReload()
+    {
+        if (_contactsReloadQueued) return;
+        _contactsReloadQueued = true;
+        Application.Current.Dispatcher.InvokeAsync(async () =>
+        {
+            _contactsReloadQueued = false;
+            await RefreshContacts();
+        });
     }
 
     private bool CanStart() => CanStartBulkSms;

@@ -232,7 +232,7 @@ public partial class MainViewModel : ObservableObject
                         _ringtoneService.StopRingtone();
                         IsCallActive = true;
                         CurrentCallStatus = "در حال مکالمه";
-                        // The start time is taken when the call becomes Active, not when dialling
+                        // The start time is taken when the call becomes Connected, not when dialling
                         // starts, so the header timer counts talk time only.
                         _callStartTime = DateTime.Now;
                         _headerCallTimer.Start();
@@ -293,7 +293,7 @@ public partial class MainViewModel : ObservableObject
                         break;
                 }
                 // For Idle-type states the modal has just been closed and set to null, so this
-                // update only reaches a window that is still open, as in the Active, Dialing and
+                // update only reaches a window that is still open, as in the Connected, Dialing and
                 // Ringing cases.
                 _callModal?.UpdateStatus(modalStatus);
             });
@@ -337,7 +337,7 @@ public partial class MainViewModel : ObservableObject
         };
 
         NavigateToDashboard();
-        _ = InitializeAutoConnectAsync();
+        if (_settingsService.AutoConnect) _ = InitializeAutoConnectAsync();
         _ = CheckLicenseStatusAsync();
     }
 
@@ -511,8 +511,7 @@ public partial class MainViewModel : ObservableObject
                     // The progress reporter has no handler, so the download runs silently without
                     // updating the UI.
                     var progress = new Progress<double>();
-                    await _updateService.DownloadUpdateAsync(updateInfo, progress);
-                    isDownloaded = true;
+                    isDownloaded = await _updateService.DownloadUpdateAsync(updateInfo, progress) != null;
                 }
 
                 if (isDownloaded)

@@ -163,6 +163,7 @@ public partial class SettingsViewModel : ObservableObject, IDisposable
     {
         // Clearing the lists can make bound combo boxes push null into the Selected* properties.
         // Reconciling afterwards restores them from the stored preferences.
+        _applyingDeviceSelections = true;
         AvailablePlaybackDevices.Clear();
         AvailableRecordingDevices.Clear();
 
@@ -192,6 +193,10 @@ public partial class SettingsViewModel : ObservableObject, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to load audio devices");
+        }
+        finally
+        {
+            _applyingDeviceSelections = false;
         }
     }
 

@@ -41,6 +41,7 @@ public partial class SmsViewModel : ObservableObject
         _notificationService = notificationService;
         _logger = logger;
         _smsStorage.OnSmsStored += HandleSmsStored;
+        _outboundSmsQueue.OnSmsSent += HandleSmsStored;
         _ = LoadMessagesAsync();
     }
 
