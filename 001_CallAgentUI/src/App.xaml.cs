@@ -33,8 +33,8 @@ public partial class App : Application
         {
             _instanceMutex.Dispose();
             _instanceMutex = null;
-            MessageBox.Show("CallAgent is already running.", AppConstants.ProductName,
-                MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show("برنامه از قبل در حال اجراست.", AppConstants.ProductName,
+                MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.OK, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
             Shutdown();
             return;
         }
@@ -83,8 +83,8 @@ public partial class App : Application
         catch (Exception ex)
         {
             _logger.LogCritical(ex, "Start failed");
-            MessageBox.Show("CallAgent could not start. Details are in the log.", AppConstants.ProductName,
-                MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show("برنامه اجرا نشد. جزئیات در گزارش برنامه ثبت شده است.", AppConstants.ProductName,
+                MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
             Shutdown();
         }
     }
