@@ -71,7 +71,10 @@ public class SmsStorageService : ISmsStorageService, IDisposable
                 Sender = normalizedPhone,
                 PhoneNumber = normalizedPhone,
                 Content = content,
-                Timestamp = DateTime.Now,
+                // The module's own time stamp, as the module sync stores it, so a sync that reads
+                // this message again matches the stored row.
+                Timestamp = (await _smsService.GetMessagesAsync().ConfigureAwait(false))
+                    .FirstOrDefault(m => m.ModuleIndex == moduleIndex)?.Timestamp ?? DateTime.Now,
                 IsIncoming = true,
                 IsRead = false
             };

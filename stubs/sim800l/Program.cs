@@ -103,8 +103,12 @@ sealed class Modem
             _call = "idle";
             try { Directory.Delete($"/sys/class/tty/{Path.GetFileName(_port)}", true); } catch (Exception) { }
         }
-        try { socat?.Kill(); socat?.WaitForExit(2000); } catch (Exception) { }
+        // The port leaves the system's list first and the line dies a moment later, so a command
+        // already in flight still gets its answer: on Linux, closing a serial port whose line has
+        // died with a write pending never returns.
         try { File.Delete(_port); } catch (Exception) { }
+        Thread.Sleep(500);
+        try { socat?.Kill(); socat?.WaitForExit(2000); } catch (Exception) { }
     }
 
     /// <summary>One socat at a time links the pty to this process; it is started again if it ends.</summary>

@@ -155,8 +155,9 @@ namespace CallAgent.UI.Services
                             "VorbisWaveReader failed for {FileName}, trying MediaFoundationReader",
                             Path.GetFileName(filePath));
                         // WaveChannel32 gives the Media Foundation stream a 32-bit float output
-                        // and a WaveStream type that fits the shared reader field.
-                        reader = new WaveChannel32(new MediaFoundationReader(filePath));
+                        // and a WaveStream type that fits the shared reader field; without padding
+                        // it ends with the file, so playback stops.
+                        reader = new WaveChannel32(new MediaFoundationReader(filePath)) { PadWithZeroes = false };
                     }
                 }
                 else
@@ -169,7 +170,7 @@ namespace CallAgent.UI.Services
                 _logger.LogDebug(loadEx,
                     "Failed to load audio with primary reader, trying MediaFoundationReader fallback for {FileName}",
                     Path.GetFileName(filePath));
-                reader = new WaveChannel32(new MediaFoundationReader(filePath));
+                reader = new WaveChannel32(new MediaFoundationReader(filePath)) { PadWithZeroes = false };
             }
 
             try

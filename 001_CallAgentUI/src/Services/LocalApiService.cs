@@ -103,7 +103,8 @@ public sealed class LocalApiService : IDisposable, IAsyncDisposable
             app.MapGet("/api/v1/jobs/{jobId}", (string jobId) => HandleGetJobAsync(jobId));
 
             // Stored before starting, so dispose can still stop and release the app if StartAsync
-            // throws.
+            // throws; an app left by an earlier failed start is released before it is replaced.
+            if (_app is not null) await _app.DisposeAsync().ConfigureAwait(false);
             _app = app;
             await app.StartAsync(cancellationToken).ConfigureAwait(false);
             IsRunning = true;

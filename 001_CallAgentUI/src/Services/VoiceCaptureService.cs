@@ -201,6 +201,12 @@ public sealed class VoiceCaptureService : IVoiceCaptureService, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed while writing a voice-capture chunk");
+            // A failed switch leaves no writer, so the recording is stopped rather than dropping
+            // every later buffer while IsRecording still reports capture.
+            if (_waveWriter is null)
+            {
+                StopRecording();
+            }
         }
 
         if (!string.IsNullOrWhiteSpace(completedChunkPath))

@@ -849,9 +849,14 @@ public partial class BulkSmsViewModel : ObservableObject
             }
         }
 
-        // The recovered campaign is always left Paused; whether it can be resumed depends on
-        // whether any recipient is still Pending.
-        campaign.Status = BulkSmsCampaignStatus.Paused;
+        // The recovered campaign is left Paused while a recipient is still Pending, so it can be
+        // resumed; otherwise every recipient is settled and it is completed as a finished run is.
+        campaign.Status = recipients.Any(r => r.Status == BulkSmsRecipientStatus.Pending)
+            ? BulkSmsCampaignStatus.Paused
+            : recipients.Any(r => r.Status is BulkSmsRecipientStatus.Failed or BulkSmsRecipientStatus.DeliveryUncertain)
+                ? BulkSmsCampaignStatus.CompletedWithErrors
+                : BulkSmsCampaignStatus.Completed;
+        if (campaign.Status != BulkSmsCampaignStatus.Paused) campaign.CompletedAt ??= DateTime.UtcNow;
         campaign.SucceededCount = recipients.Count(r => r.Status == BulkSmsRecipientStatus.Succeeded);
         campaign.FailedCount = recipients.Count(r => r.Status == BulkSmsRecipientStatus.Failed);
         campaign.UnknownCount = recipients.Count(r => r.Status == BulkSmsRecipientStatus.DeliveryUncertain);

@@ -67,7 +67,8 @@ public partial class ContactsViewModel : ObservableObject
         try
         {
             // Each contact is removed from memory and announced only after its database delete
-            // succeeds; if one fails, the earlier ones stay deleted and the view is not refreshed.
+            // succeeds; if one fails, the earlier ones stay deleted and the view is refreshed in the
+            // catch block.
             foreach (var contact in selectedContacts)
             {
                 await _databaseService.DeleteContactAsync(contact);
@@ -75,14 +76,15 @@ public partial class ContactsViewModel : ObservableObject
                 WeakReferenceMessenger.Default.Send(new ContactDeletedMessage(contact));
             }
             FilterContacts();
-            // The deleted items were the selected ones, so no selection is left; IsAllSelected is
-            // not reset here.
+            // The deleted items were the selected ones, so no selection is left.
             IsAnySelected = false;
+            IsAllSelected = false;
             _notificationService.AddNotification("حذف شد", $"{selectedContacts.Count} مخاطب با موفقیت حذف شدند.", NotificationType.Success);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error deleting selected contacts");
+            FilterContacts();
             _notificationService.AddNotification("خطا", "خطا در حذف گروهی مخاطبین", NotificationType.Error);
         }
     }
@@ -256,16 +258,17 @@ public partial class ContactsViewModel : ObservableObject
                 // Insert new contacts into database
                 if (newContacts.Any())
                 {
-                    // Contacts are saved one at a time; if a save throws, the ones already saved
-                    // stay in the database while _allContacts and the view are left unchanged
-                    // until the next load.
+                    // Contacts are saved one at a time and each saved one joins _allContacts at
+                    // once; if a save throws, the ones already saved are known, so importing the
+                    // file again skips them, while the view is left unchanged until the next load.
+                    // New contacts go to the front of the list, matching the single add path, so
+                    // imported rows appear at the top.
+                    int savedCount = 0;
                     foreach (var contact in newContacts)
                     {
                         await _databaseService.AddContactAsync(contact);
+                        _allContacts.Insert(savedCount++, contact);
                     }
-                    // New contacts go to the front of the list, matching the single add path, so
-                    // imported rows appear at the top.
-                    _allContacts.InsertRange(0, newContacts);
                     
                     Application.Current.Dispatcher.Invoke(() =>
                     {

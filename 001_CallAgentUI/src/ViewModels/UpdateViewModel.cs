@@ -140,8 +140,9 @@ namespace CallAgent.UI.ViewModels
                 IsDownloading = false;
                 CanCancel = true;
                 StatusText = "بروزرسانی اجرا نشد. جزئیات در گزارش برنامه ثبت شده است.";
-                // The message tells the user the file will be checked or downloaded again on the
-                // next attempt.
+                // Progress goes back to 0 so the next attempt downloads the file again, as the
+                // message tells the user.
+                DownloadProgress = 0;
                 System.Windows.MessageBox.Show(
                     "اجرای بروزرسانی ناموفق بود. فایل بروزرسانی دوباره اعتبارسنجی یا دریافت خواهد شد.",
                     "خطای بروزرسانی",

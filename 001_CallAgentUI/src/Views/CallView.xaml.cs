@@ -43,8 +43,8 @@ public partial class CallView : UserControl {
                 digit = "*";
             }
             else if (e.Key == Key.Divide) {
-                // The keypad divide key is mapped to "/" rather than "#".
-                digit = "/";
+                // The keypad divide key stands for the dialer's "#" key.
+                digit = "#";
             }
             else if (e.Key == Key.Back) {
                 // CanExecute is checked first so a disabled command is never run from the

@@ -125,4 +125,12 @@ public partial class IncomingCallWindow : Window {
         OnHangupClicked?.Invoke(this, EventArgs.Empty);
         this.Close();
     }
+
+    /// <summary>
+    /// However the window closes, the call timer stops, so it no longer ticks on a closed window.
+    /// </summary>
+    protected override void OnClosed(EventArgs e) {
+        _callTimer?.Stop();
+        base.OnClosed(e);
+    }
 }

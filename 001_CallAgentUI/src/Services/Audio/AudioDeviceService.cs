@@ -22,12 +22,17 @@ public class AudioDeviceService : IAudioDeviceService
 
         try
         {
-            var enumerator = new MMDeviceEnumerator();
-            var outputDevices = enumerator
+            using var enumerator = new MMDeviceEnumerator();
+            var activeDevices = enumerator
                 .EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)
+                .ToList();
+            var outputDevices = activeDevices
                 .Where(device => !LooksLikeSip800LInternalAudio(device.FriendlyName))
                 .OrderBy(device => IsPreferredSim800LInterface(device.FriendlyName) ? 0 : 1)
                 .ToList();
+            // The devices left out are released here; the caller owns the ones returned.
+            foreach (var device in activeDevices.Except(outputDevices))
+                device.Dispose();
 
             _logger.LogInformation("Found {Count} output devices", outputDevices.Count);
 
@@ -75,7 +80,8 @@ public class AudioDeviceService : IAudioDeviceService
         _logger.LogInformation("Scanning active audio input endpoints...");
         try
         {
-            var endpoints = new MMDeviceEnumerator()
+            using var enumerator = new MMDeviceEnumerator();
+            var endpoints = enumerator
                 .EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active)
                 .Where(device => !IsVirtualAudioEndpoint(device.FriendlyName))
                 .OrderBy(device => IsPreferredSim800LInterface(device.FriendlyName) ? 0 : 1)
