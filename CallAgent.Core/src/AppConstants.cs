@@ -2,7 +2,7 @@ using System.IO;
 
 namespace CallAgent.Core;
 
-/// <summary>أسماء و مسیرهای ثابت اپلیکیشن (برندسازی نهایی).</summary>
+/// <summary>أسماء و مسیرهای ثابت اپلیکیشن.</summary>
 public static class AppConstants
 {
     /// <summary>

@@ -71,11 +71,11 @@ public sealed class CallLogService : ICallLogService, IDisposable
             lock (_stateSync)
             {
                 // Read under the lock so the logged number matches the state being changed.
-                var maskedNumber = _currentPhoneNumber;
+                var phoneNumber = _currentPhoneNumber;
                 _logger.LogInformation(
                     "Call state changed to {State} for {PhoneNumber}",
                     state,
-                    PhoneHelper.MaskForLog(maskedNumber));
+                    PhoneHelper.MaskForLog(phoneNumber));
 
                 switch (state)
                 {

@@ -59,11 +59,11 @@ namespace CallAgent.Core
             if (number.Any(char.IsLetter))
                 return false;
 
-            // بردارگر هر کاراکتر شماره غیر از فاصله و خط تیره و ... حذف شود تا چک کنیم طول عددی کافی دارد
+            // هر کاراکتر غیر رقمی (فاصله، خط تیره و ...) حذف شود تا چک کنیم طول عددی کافی دارد
             var digits = new string(NormalizeDigitsToAscii(number).Where(c => c >= '0' && c <= '9').ToArray());
 
             // یک شماره تماس معتبر باید حداقل 3 رقم عددی داشته باشد (مثل 110 یا ارتباطات اضطراری)
-            return digits.Count() >= 3;
+            return digits.Length >= 3;
         }
 
         /// <summary>

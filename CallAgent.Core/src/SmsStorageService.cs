@@ -110,7 +110,7 @@ public class SmsStorageService : ISmsStorageService, IDisposable
 
     public async Task<int> ReceiveMessagesFromModuleAsync()
     {
-        // 1. Read all messages from the device
+        // Read all messages from the device
         var moduleMessages = await _smsService.GetMessagesAsync().ConfigureAwait(false);
 
         if (moduleMessages.Count == 0)
@@ -193,7 +193,7 @@ public class SmsStorageService : ISmsStorageService, IDisposable
 
         // Each subscriber runs in its own try, so one failing handler neither stops the others nor
         // fails the storage that already happened.
-        foreach (Action<SmsMessage> subscriber in subscribers.GetInvocationList().Cast<Action<SmsMessage>>())
+        foreach (Action<SmsMessage> subscriber in subscribers.GetInvocationList())
         {
             try
             {

@@ -9,15 +9,15 @@ namespace CallAgent.Core.Interfaces
     /// </summary>
     public interface IDatabaseService
     {
-        Task<System.Collections.Generic.List<Contact>> GetContactsAsync();
+        Task<List<Contact>> GetContactsAsync();
         Task AddContactAsync(Contact contact);
         Task DeleteContactAsync(Contact contact);
         
-        Task<System.Collections.Generic.List<CallLog>> GetCallLogsAsync();
+        Task<List<CallLog>> GetCallLogsAsync();
         Task AddCallLogAsync(CallLog log);
         Task ClearCallLogsAsync();
         
-        Task<System.Collections.Generic.List<SmsMessage>> GetSmsMessagesAsync();
+        Task<List<SmsMessage>> GetSmsMessagesAsync();
         Task AddSmsMessageAsync(SmsMessage message);
         Task DeleteSmsMessageAsync(SmsMessage message);
         Task ClearSmsMessagesAsync();
@@ -28,29 +28,29 @@ namespace CallAgent.Core.Interfaces
         /// Outbound jobs that can be resumed, such as after a restart, as opposed to those reported
         /// running by the next method.
         /// </summary>
-        Task<System.Collections.Generic.List<OutboundSmsJob>> GetRecoverableOutboundSmsJobsAsync();
-        Task<System.Collections.Generic.List<OutboundSmsJob>> GetRunningOutboundSmsJobsAsync();
+        Task<List<OutboundSmsJob>> GetRecoverableOutboundSmsJobsAsync();
+        Task<List<OutboundSmsJob>> GetRunningOutboundSmsJobsAsync();
         Task<OutboundSmsJob?> GetOutboundSmsJobAsync(string jobId);
         /// <summary>
         /// Looks up a job by its source string, so a caller can tell whether a given source already
         /// has a job before adding one.
         /// </summary>
         Task<OutboundSmsJob?> GetOutboundSmsJobBySourceAsync(string source);
-        Task<System.Collections.Generic.List<OutboundSmsJob>> GetOutboundSmsJobsForCampaignAsync(string campaignId);
+        Task<List<OutboundSmsJob>> GetOutboundSmsJobsForCampaignAsync(string campaignId);
 
         Task AddBulkSmsCampaignAsync(BulkSmsCampaign campaign);
         Task UpdateBulkSmsCampaignAsync(BulkSmsCampaign campaign);
         /// <summary>
         /// Returns at most limit campaigns; the default is 20.
         /// </summary>
-        Task<System.Collections.Generic.List<BulkSmsCampaign>> GetBulkSmsCampaignsAsync(int limit = 20);
+        Task<List<BulkSmsCampaign>> GetBulkSmsCampaignsAsync(int limit = 20);
         Task<BulkSmsCampaign?> GetBulkSmsCampaignAsync(string campaignId);
         /// <summary>
         /// Takes a whole recipient set in one call, so a campaign's list is stored together.
         /// </summary>
-        Task AddBulkSmsRecipientsAsync(System.Collections.Generic.IEnumerable<BulkSmsRecipient> recipients);
+        Task AddBulkSmsRecipientsAsync(IEnumerable<BulkSmsRecipient> recipients);
         Task UpdateBulkSmsRecipientAsync(BulkSmsRecipient recipient);
-        Task<System.Collections.Generic.List<BulkSmsRecipient>> GetBulkSmsRecipientsAsync(string campaignId);
+        Task<List<BulkSmsRecipient>> GetBulkSmsRecipientsAsync(string campaignId);
         /// <summary>
         /// Returns null when every stored campaign is complete, which callers can treat as nothing
         /// to resume.
@@ -59,11 +59,11 @@ namespace CallAgent.Core.Interfaces
 
         Task AddBulkCallCampaignAsync(BulkCallCampaign campaign);
         Task UpdateBulkCallCampaignAsync(BulkCallCampaign campaign);
-        Task<System.Collections.Generic.List<BulkCallCampaign>> GetBulkCallCampaignsAsync(int limit = 20);
+        Task<List<BulkCallCampaign>> GetBulkCallCampaignsAsync(int limit = 20);
         Task<BulkCallCampaign?> GetBulkCallCampaignAsync(string campaignId);
-        Task AddBulkCallRecipientsAsync(System.Collections.Generic.IEnumerable<BulkCallRecipient> recipients);
+        Task AddBulkCallRecipientsAsync(IEnumerable<BulkCallRecipient> recipients);
         Task UpdateBulkCallRecipientAsync(BulkCallRecipient recipient);
-        Task<System.Collections.Generic.List<BulkCallRecipient>> GetBulkCallRecipientsAsync(string campaignId);
+        Task<List<BulkCallRecipient>> GetBulkCallRecipientsAsync(string campaignId);
         Task<BulkCallCampaign?> GetLatestIncompleteBulkCallCampaignAsync();
 
         /// <summary>

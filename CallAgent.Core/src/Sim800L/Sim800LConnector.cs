@@ -261,7 +261,7 @@ public class Sim800LConnector : IDisposable
 
         // Each subscriber is called separately so one that throws cannot stop the rest or break
         // the serial read path.
-        foreach (Action<string> subscriber in handler.GetInvocationList().Cast<Action<string>>())
+        foreach (Action<string> subscriber in handler.GetInvocationList())
         {
             try
             {
@@ -282,7 +282,7 @@ public class Sim800LConnector : IDisposable
             return;
         }
 
-        foreach (Action<bool> subscriber in handler.GetInvocationList().Cast<Action<bool>>())
+        foreach (Action<bool> subscriber in handler.GetInvocationList())
         {
             try
             {

@@ -236,12 +236,12 @@ public sealed class Sim800LService : ISim800LService, IDisposable
         if (!IsConnected) throw new InvalidOperationException("The module is not connected.");
         var dial = new string(phoneNumber.Where(c => char.IsAsciiDigit(c) || c == '+').ToArray());
 
-        int call;
+        int callId;
         lock (_sync)
         {
             if (IsCallActive) throw new InvalidOperationException("A call is already in progress.");
             _callState = CallState.Dialing;
-            call = ++_callId;
+            callId = ++_callId;
         }
         OnCallStateChanged?.Invoke(CallState.Dialing);
 
@@ -271,7 +271,7 @@ public sealed class Sim800LService : ISim800LService, IDisposable
                 await Task.Delay(timeoutMilliseconds).ConfigureAwait(false);
                 lock (_sync)
                 {
-                    if (_callId != call || _callState != CallState.Dialing) return;
+                    if (_callId != callId || _callState != CallState.Dialing) return;
                 }
                 try
                 {

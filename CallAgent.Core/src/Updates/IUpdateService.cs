@@ -11,7 +11,7 @@ namespace CallAgent.Core.Updates
         /// <summary>
         /// Returns the local installer path, or null when the download does not complete.
         /// </summary>
-        Task<string?> DownloadUpdateAsync(UpdateInfo updateInfo, System.IProgress<double> progress);
+        Task<string?> DownloadUpdateAsync(UpdateInfo updateInfo, IProgress<double> progress);
         bool IsNewerVersion(string latestVersion);
         string GetCurrentVersion();
         Task<bool> IsUpdateDownloadedAsync(UpdateInfo updateInfo);
