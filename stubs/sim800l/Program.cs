@@ -249,7 +249,7 @@ sealed class Modem
         }
         else if (u.StartsWith("AT+CMGL=") && _cmgf == 0 && int.TryParse(Arg("AT+CMGL="), out var stat))
         {
-            foreach (var (index, msg) in _sim.ToList().Select(kv => (kv.Key, kv.Value)).Where(m => stat == 4 || m.Value.Stat == stat))
+            foreach (var (index, msg) in _sim.ToList().Where(kv => stat == 4 || kv.Value.Stat == stat))
             {
                 Line($"+CMGL: {index},{msg.Stat},,{msg.Pdu.Length / 2 - 1 - Convert.ToInt32(msg.Pdu[..2], 16)}");
                 Line(msg.Pdu);

@@ -593,8 +593,7 @@ namespace CallAgent.UI.Services
                     catch (Exception ex) { _logger.LogDebug("VorbisWaveReader failed for {FileName}: {Message}. Trying fallbacks.", Path.GetFileName(filePath), ex.Message); }
                 }
                 else if (filePath.EndsWith(".m4a", StringComparison.OrdinalIgnoreCase) ||
-                         filePath.EndsWith(".aac", StringComparison.OrdinalIgnoreCase) ||
-                         filePath.EndsWith(".oga", StringComparison.OrdinalIgnoreCase))
+                         filePath.EndsWith(".aac", StringComparison.OrdinalIgnoreCase))
                 {
                     try
                     {
@@ -770,7 +769,7 @@ namespace CallAgent.UI.Services
                 if (process == null) return null;
 
                 var errorTask = process.StandardError.ReadToEndAsync();
-                using var timeoutCts = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(2));
+                using var timeoutCts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
 
                 try
                 {
@@ -848,7 +847,7 @@ namespace CallAgent.UI.Services
                 if (process == null) return null;
 
                 var errorTask = process.StandardError.ReadToEndAsync();
-                using var timeoutCts = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(2));
+                using var timeoutCts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
 
                 try
                 {

@@ -368,7 +368,7 @@ public sealed class VoiceCaptureService : IVoiceCaptureService, IDisposable
 
         // Each subscriber is called separately so one that throws does not stop the others from
         // being notified.
-        foreach (Action<string> subscriber in handler.GetInvocationList().Cast<Action<string>>())
+        foreach (Action<string> subscriber in handler.GetInvocationList())
         {
             try
             {

@@ -27,7 +27,7 @@ public class AudioDeviceService : IAudioDeviceService
                 .EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)
                 .ToList();
             var outputDevices = activeDevices
-                .Where(device => !LooksLikeSip800LInternalAudio(device.FriendlyName))
+                .Where(device => !LooksLikeSim800LInternalAudio(device.FriendlyName))
                 .OrderBy(device => IsPreferredSim800LInterface(device.FriendlyName) ? 0 : 1)
                 .ToList();
             // The devices left out are released here; the caller owns the ones returned.
@@ -62,7 +62,7 @@ public class AudioDeviceService : IAudioDeviceService
     /// <summary>
     /// Only names that already match the modem pattern can be excluded here.
     /// </summary>
-    private static bool LooksLikeSip800LInternalAudio(string friendlyName)
+    private static bool LooksLikeSim800LInternalAudio(string friendlyName)
     {
         if (!IsPreferredSim800LInterface(friendlyName))
         {
