@@ -1,7 +1,7 @@
 namespace CallAgent.UI.Messages
 {
     /// <summary>
-    /// پیام برای اطلاع ویوپدل‌ها از تغییرات در تنظیمات صدا
+    /// پیام برای اطلاع ویومدل‌ها از تغییرات در تنظیمات صدا
     /// </summary>
     public record AudioSettingsChangedMessage();
 }

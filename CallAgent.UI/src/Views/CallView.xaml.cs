@@ -22,7 +22,7 @@ public partial class CallView : UserControl {
     protected override void OnKeyDown(KeyEventArgs e) {
         base.OnKeyDown(e);
 
-        // If the focus is on a TextBox (like PhoneNumber), let it handle its own typing
+        // If the focus is on a TextBox other than the dialer box, let it handle its own typing
         if (Keyboard.FocusedElement is TextBox tb && tb.Name != "DialerTextBox") {
             return;
         }

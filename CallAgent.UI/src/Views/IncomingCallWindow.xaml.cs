@@ -5,11 +5,11 @@ using System.Windows.Threading;
 
 namespace CallAgent.UI.Views;
 
+/// <summary>
+/// One popup for both incoming and outgoing calls; it moves from ringing or dialing to active,
+/// and closes on reject or hang-up.
+/// </summary>
 public partial class IncomingCallWindow : Window {
-    /// <summary>
-    /// One popup for both incoming and outgoing calls; it moves from ringing or dialing to active,
-    /// and closes on reject or hang-up.
-    /// </summary>
     private DispatcherTimer? _callTimer;
     private DateTime _startTime;
     /// <summary>
@@ -82,7 +82,7 @@ public partial class IncomingCallWindow : Window {
 
     private void Border_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
         if( e.ChangedButton == MouseButton.Left ) {
-            this.DragMove();
+            DragMove();
         }
     }
 
@@ -91,7 +91,7 @@ public partial class IncomingCallWindow : Window {
         // ringing state.
         OnAnswerClicked?.Invoke(this, EventArgs.Empty);
         
-        // Completely decoupled: Switch internal UI state instead of closing the window
+        // The window stays open and switches to the in-call state.
         SetToActiveState();
     }
 
@@ -118,12 +118,12 @@ public partial class IncomingCallWindow : Window {
     private void RejectButton_Click(object sender, RoutedEventArgs e) {
         // The event is raised before Close, so subscribers can still read the window.
         OnRejectClicked?.Invoke(this, EventArgs.Empty);
-        this.Close();
+        Close();
     }
 
     private void HangupButton_Click(object sender, RoutedEventArgs e) {
         OnHangupClicked?.Invoke(this, EventArgs.Empty);
-        this.Close();
+        Close();
     }
 
     /// <summary>

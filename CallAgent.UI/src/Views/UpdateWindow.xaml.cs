@@ -14,6 +14,6 @@ public partial class UpdateWindow : Window {
         if (DataContext is UpdateViewModel vm && vm.IsMandatory) {
             return; 
         }
-        this.Close();
+        Close();
     }
 }
