@@ -518,7 +518,7 @@ public partial class BulkCallViewModel : ObservableObject
         if (selected.Count == 0) return;
 
         var audioName = ShowInternalAudioSelector ? SelectedModuleAudio : SelectedAudioFile?.FileName;
-        var confirm = await Helpers.DialogHelper.ShowConfirm(
+        var confirm = await DialogHelper.ShowConfirm(
             $"تماس انبوه برای {selected.Count} گیرنده شروع شود؟\n" +
             $"فایل صوتی: {audioName ?? "نامشخص"}\n" +
             "نتیجه هر شماره در دیتابیس ثبت می‌شود و عملیات بین تماس‌ها قابل توقف و ادامه است.",
@@ -975,7 +975,7 @@ public partial class BulkCallViewModel : ObservableObject
             HasPendingResume = false;
             return;
         }
-        var confirmed = await Helpers.DialogHelper.ShowConfirm(
+        var confirmed = await DialogHelper.ShowConfirm(
             "کمپین نیمه‌تمام لغو شود؟\nتماس‌های انجام‌شده دست‌نخورده می‌مانند و شماره‌های در انتظار دیگر شماره‌گیری نمی‌شوند.",
             "MainDialogHost",
             "تأیید حذف",

@@ -82,7 +82,7 @@ public partial class BulkSmsViewModel : ObservableObject
         get
         {
             try { return PduHelper.GetSegmentCount(MessageText); }
-            catch { return 255; }
+            catch { return PduHelper.MaxSegments; }
         }
     }
 

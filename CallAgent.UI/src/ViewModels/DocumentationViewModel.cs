@@ -1,4 +1,5 @@
 using System.Reflection;
+using CallAgent.Core;
 using CallAgent.UI.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -18,7 +19,7 @@ public sealed partial class DocumentationViewModel : ObservableObject
         _localApi = localApi;
     }
 
-    public string AppName => "CallAgent";
+    public string AppName => AppConstants.ProductName;
 
     public string AppVersion
     {
@@ -39,7 +40,7 @@ public sealed partial class DocumentationViewModel : ObservableObject
     /// <summary>
     /// Fixed loopback address; the samples below use it as their base.
     /// </summary>
-    public string ApiBaseUrl => "http://127.0.0.1:17841";
+    public string ApiBaseUrl => LocalApiService.BaseUrl;
 
     /// <summary>
     /// Read on every access, so each sample and each copy calls GetOrCreateToken again.

@@ -15,6 +15,7 @@ using CallAgent.Core.Updates;
 using CallAgent.UI.Views;
 using Microsoft.Extensions.Logging;
 using CallAgent.Core.Enums;
+using CallAgent.Core;
 
 namespace CallAgent.UI.ViewModels;
 
@@ -48,10 +49,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private ObservableObject _currentView;
 
-    partial void OnCurrentViewChanged(ObservableObject value)
-    {
-    }
-
     [ObservableProperty]
     private string _lastActionStatus = "آماده به کار";
 
@@ -82,10 +79,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private bool _isCallActive = false;
 
-    partial void OnIsCallActiveChanged(bool value)
-    {
-    }
-
     [ObservableProperty]
     private string _callDuration = "00:00";
 
@@ -115,7 +108,7 @@ public partial class MainViewModel : ObservableObject
 
     // --- Branding Properties ---
     [ObservableProperty]
-    private string _appTitle = "CallAgent";
+    private string _appTitle = AppConstants.ProductName;
 
     [ObservableProperty]
     private string _appVersion = typeof(MainViewModel).Assembly.GetName().Version?.ToString(3) ?? "نامشخص";
@@ -130,7 +123,7 @@ public partial class MainViewModel : ObservableObject
     private readonly LicenseService _licenseService;
     private readonly ISettingsService _settingsService;
     private readonly IRingtoneService _ringtoneService;
-    private readonly CallAgent.Core.Updates.IUpdateService _updateService;
+    private readonly IUpdateService _updateService;
     private readonly AudioManagementViewModel _audioManagementViewModel;
     public AudioManagementViewModel AudioManagementViewModel => _audioManagementViewModel;
 
@@ -138,7 +131,7 @@ public partial class MainViewModel : ObservableObject
         NotificationService notificationService, ISim800LService simService,
         LicenseService licenseService, ISettingsService settingsService,
         IRingtoneService ringtoneService, ICallLogService callLogService,
-        CallAgent.Core.Updates.IUpdateService updateService,
+        IUpdateService updateService,
         AudioManagementViewModel audioManagementViewModel,
         CallViewModel callViewModel)
     {
@@ -157,11 +150,7 @@ public partial class MainViewModel : ObservableObject
         // Initialize Branding
         var version = (System.Reflection.Assembly.GetEntryAssembly() ?? System.Reflection.Assembly.GetExecutingAssembly())
             .GetName().Version;
-        
-        AppTitle = "CallAgent";
-        AppIconPath = "/Resources/app-icon-callagent.ico";
-        WelcomeIconPath = "/Resources/welcom-icon-callagent.ico";
-            
+
         if (version != null)
         {
             // The entry assembly's version overrides the field initialiser, which reads this
@@ -188,7 +177,7 @@ public partial class MainViewModel : ObservableObject
         {
             // Module events can be raised off the UI thread. Bound properties and brushes are set
             // through the dispatcher.
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 StatusText = isConnected ? "متصل" : "قطع شده";
                 ConnectionColor = isConnected ? Brushes.Green : Brushes.Red;
@@ -216,13 +205,13 @@ public partial class MainViewModel : ObservableObject
             // Re-update model name if it was detected after initial connection Event
             if (!string.IsNullOrEmpty(_simService.ModelName) && ModuleModel != _simService.ModelName)
             {
-                System.Windows.Application.Current.Dispatcher.Invoke(() => ModuleModel = _simService.ModelName);
+                Application.Current.Dispatcher.Invoke(() => ModuleModel = _simService.ModelName);
             }
         };
 
         _simService.OnCallStateChanged += (state) =>
         {
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 string modalStatus = "";
                 _logger.LogInformation("Call state changed: {State}", state);
@@ -252,7 +241,7 @@ public partial class MainViewModel : ObservableObject
                         // Dialing is also reported during incoming-call handling. The modal opens
                         // here only for calls not logged as incoming, so an incoming call doesn't
                         // get a second, outgoing-style window.
-                        if (_callLogService.GetCurrentCallType() != CallAgent.Core.Enums.CallType.AutoAnswer)
+                        if (_callLogService.GetCurrentCallType() != CallType.AutoAnswer)
                         {
                             // فراخواند مودال فقط در صورت تماس خروجی
                             ShowCallModal(currentNum, isOutgoing: true);
@@ -302,7 +291,7 @@ public partial class MainViewModel : ObservableObject
         // ── Signal Strength tracking: properly scaled 0-31 to 0-100% ──
         _simService.OnSignalStrengthChanged += (rssi) =>
         {
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 // RSSI 99 means unknown or not detectable, and negative values are not valid
                 // readings, so both show as zero. Otherwise 0..31 maps linearly with integer
@@ -318,7 +307,7 @@ public partial class MainViewModel : ObservableObject
         // ── Temperature tracking with dynamic color coding ──
         _simService.OnTemperatureChanged += (temp) =>
         {
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 ModuleTemperature = temp;
                 // Colour bands: below 40 is green, 40 up to below 50 is orange, 50 and above is
@@ -446,7 +435,7 @@ public partial class MainViewModel : ObservableObject
                 NotificationService.AddNotification("ماژول یافت نشد", "برنامه آماده است اما ماژول SIM800L متصل نیست.", NotificationType.Warning);
             }
         }
-        catch (System.UnauthorizedAccessException)
+        catch (UnauthorizedAccessException)
         {
             StatusText = "قطع شده";
             ConnectionColor = Brushes.Red;
@@ -740,7 +729,7 @@ public partial class MainViewModel : ObservableObject
                     break;
             }
 
-            await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+            await Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 _ringtoneService.PlayRingtone();
                 ShowCallModal(phoneNumber, isOutgoing: false);
@@ -814,7 +803,7 @@ public partial class MainViewModel : ObservableObject
             _isCallModalActive = true;
         }
 
-        (Application.Current.Dispatcher).Invoke(() =>
+        Application.Current.Dispatcher.Invoke(() =>
         {
             try
             {
